@@ -44,12 +44,12 @@ namespace TalsaVo
                     {
                         clsLog.WriteException(ex.Message);
                     }
-                    strProcessFileDir = clsSettings.Instance.ProcessFile + "\\" + DateTime.Now.ToString("yyyyMMdd-hhmmss");
+                    strProcessFileDir = clsSettings.Instance.ProcessFile + Path.DirectorySeparatorChar + DateTime.Now.ToString("yyyyMMdd-hhmmss");
                     if (!Directory.Exists(strProcessFileDir))
                     {
                         Directory.CreateDirectory(strProcessFileDir);
                     }
-                    File.Move(objFile.FullName, strProcessFileDir + "\\" + objFile.Name);
+                    File.Move(objFile.FullName, strProcessFileDir + Path.DirectorySeparatorChar + objFile.Name);
                 }
                 #endregion
             }

@@ -18,11 +18,11 @@ namespace TalsaVo
             try
             {
                 string strDate = DateTime.Now.ToString("yyyyMMdd-hhmmss");
-                if (!Directory.Exists(LogPath + "\\" + strDate))
+                if (!Directory.Exists(LogPath + Path.DirectorySeparatorChar + strDate))
                 {
-                    Directory.CreateDirectory(LogPath + "\\" + strDate);
+                    Directory.CreateDirectory(LogPath + Path.DirectorySeparatorChar + strDate);
                 }
-                string strLogPath = LogPath + "\\" + strDate + "\\" + strDate + ".log";
+                string strLogPath = LogPath + Path.DirectorySeparatorChar + strDate + Path.DirectorySeparatorChar + strDate + ".log";
 
                 string strLogMsg = string.Empty;
                 if (FileName.Trim() == "")

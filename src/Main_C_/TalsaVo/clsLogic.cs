@@ -434,12 +434,12 @@ namespace TalsaVo
                     throw new Exception("Complete date format is worng.");
                 }
 
-                string strOutputPath = clsSettings.Instance.Output + "\\" + Convert.ToString(Convert.ToDateTime(strCompleteDate).ToString("yyyyMMdd"));
+                string strOutputPath = clsSettings.Instance.Output + Path.DirectorySeparatorChar + Convert.ToString(Convert.ToDateTime(strCompleteDate).ToString("yyyyMMdd"));
                 if (!Directory.Exists(strOutputPath))
                 {
                     Directory.CreateDirectory(strOutputPath);
                 }
-                strOutputPath = strOutputPath + "\\" + strFileName + ".csv";
+                strOutputPath = strOutputPath + Path.DirectorySeparatorChar + strFileName + ".csv";
 
                 if (File.Exists(strOutputPath))
                 {
