@@ -120,9 +120,11 @@ namespace TalsaVo.Tests
             File.WriteAllText(strInput, "TEXT_ID,SOURCE_DOCUMENT_URI,COMPLETEDDATE,ANNOTATOR_0_CATEGORY,ANNOTATOR_0_ID\n"
                                       + "1,nodate,,A,E2\n2,isodate,2024-01-15,A,E2\n");
 
+            FileInfo objBatch = AddInput("batch.csv");
+
             Split(new FileInfo(strInput));
-            Split(AddInput("batch.csv"));
-            Split(new FileInfo(Path.Combine(strAppPath, "Input", "batch.csv")));
+            Split(objBatch);
+            Split(objBatch);
 
             string strLog = ReadLog();
             Assert.Contains("Split file name : nodate.csv\nNo of records : 0/1\nLog : Completed date is not available", strLog);
