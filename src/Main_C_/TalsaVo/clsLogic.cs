@@ -78,7 +78,7 @@ namespace TalsaVo
                 var result = (from record in dtInputRecords.Rows.OfType<DataRow>()
                               group record by new
                               {
-                                  SourceID = Convert.ToString(record["SOURCE_DOCUMENT_URI"]).Replace("\"", "").Replace("\\", "").Replace("/", ""),
+                                  SourceID = string.Concat(Convert.ToString(record["SOURCE_DOCUMENT_URI"]).Replace("\"", "").Replace("\\", "").Replace("/", "").Split(Path.GetInvalidFileNameChars())),
                                   CompletedDate = record["COMPLETEDDATE"]
                               } into g
                               select new
@@ -417,7 +417,8 @@ namespace TalsaVo
                     strGetCols = string.Empty;
                     for (int col2 = 0; col2 < row.ItemArray.Length; col2++)
                     {
-                        strGetCols = strGetCols + Convert.ToString(row.ItemArray[col2]);
+                        string strValue = Convert.ToString(row.ItemArray[col2]);
+                        strGetCols = strGetCols + (strValue.Contains(",") && !(strValue.StartsWith("\"") && strValue.EndsWith("\"")) ? "\"" + strValue.Replace("\"", "\"\"") + "\"" : strValue);
                         if (col2 < row.ItemArray.Length - 1)
                         {
                             strGetCols = strGetCols + ",";
