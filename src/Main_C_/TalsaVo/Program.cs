@@ -49,7 +49,14 @@ namespace TalsaVo
                     {
                         Directory.CreateDirectory(strProcessFileDir);
                     }
-                    File.Move(objFile.FullName, strProcessFileDir + Path.DirectorySeparatorChar + objFile.Name);
+                    try
+                    {
+                        File.Move(objFile.FullName, strProcessFileDir + Path.DirectorySeparatorChar + objFile.Name);
+                    }
+                    catch (Exception ex)
+                    {
+                        clsLog.WriteException(ex.Message);
+                    }
                 }
                 #endregion
             }
