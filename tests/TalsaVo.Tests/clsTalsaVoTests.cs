@@ -83,7 +83,7 @@ namespace TalsaVo.Tests
         {
             Split(AddInput(strName));
 
-            Assert.Equal(strDocA.Replace("\"Hello, world\"", "Hello world"), ReadOutput("20240115", "docsa.pdf"));
+            Assert.Equal(strDocA, ReadOutput("20240115", "docsa.pdf"));
             Assert.True(File.Exists(Path.Combine(strAppPath, "Output", "20240116", "docsb.pdf.csv")));
         }
 
@@ -101,6 +101,26 @@ namespace TalsaVo.Tests
             Assert.Contains("No of records : 2/2", strLog);
             Assert.Empty(Directory.GetFiles(strAppPath + "Input"));
             Assert.Single(Directory.GetFiles(strAppPath + "Processed_files", "batch.csv", SearchOption.AllDirectories));
+        }
+
+        [Fact]
+        public void RunGoesOnWhenAnInputCannotBeMoved()
+        {
+            AddInput("batch.csv");
+            AddInput("batch.xlsx");
+            for (int i = 0; i < 10; i++)
+            {
+                string strTaken = Path.Combine(strAppPath, "Processed_files", DateTime.Now.AddSeconds(i).ToString("yyyyMMdd-hhmmss"));
+                Directory.CreateDirectory(strTaken);
+                File.WriteAllText(Path.Combine(strTaken, "batch.csv"), "");
+                File.WriteAllText(Path.Combine(strTaken, "batch.xlsx"), "");
+            }
+
+            RunMain();
+
+            string strLog = ReadLog();
+            Assert.Contains("Input file name : batch.csv", strLog);
+            Assert.Contains("Input file name : batch.xlsx", strLog);
         }
 
         [Fact]
