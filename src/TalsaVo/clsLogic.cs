@@ -197,8 +197,8 @@ namespace TalsaVo
                     DataTable dtSchema = conn.GetOleDbSchemaTable(OleDbSchemaGuid.Tables,
                                              new object[] { null, null, null, "TABLE" });
 
-                    string dataType = dtSchema.Rows[0].Field<string>("TABLE_NAME");
-                    OleDbDataAdapter oda = new OleDbDataAdapter("select * from [" + dataType + "]", conn);
+                    string strSheetName = dtSchema.Rows[0].Field<string>("TABLE_NAME");
+                    OleDbDataAdapter oda = new OleDbDataAdapter("select * from [" + strSheetName + "]", conn);
                     oda.Fill(dtxls);
 
                     for (int i = 0; i < dtxls.Columns.Count; i++)
@@ -311,20 +311,20 @@ namespace TalsaVo
             strCategory = Convert.ToString(drInput[strColName]).Trim();
             if (strColName.Equals("ARBITRATOR_CATEGORY"))
             {
-                List<string> lstAnootator = new List<string>();
+                List<string> lstAnnotator = new List<string>();
                 string strAname = string.Empty;
-                for (int row = 0; row <= 2; row++)
+                for (int annotator = 0; annotator <= 2; annotator++)
                 {
-                    strAname = "ANNOTATOR_" + Convert.ToString(row) + "_CATEGORY";
+                    strAname = "ANNOTATOR_" + Convert.ToString(annotator) + "_CATEGORY";
                     if (drInput.Table.Columns.Contains(strAname))
                     {
-                        lstAnootator.Add(Convert.ToString(drInput[strAname]).Trim());
+                        lstAnnotator.Add(Convert.ToString(drInput[strAname]).Trim());
                     }
                 }
-                if (lstAnootator != null && lstAnootator.Count > 0)
+                if (lstAnnotator != null && lstAnnotator.Count > 0)
                 {
-                    List<string> lstCnt = lstAnootator.Where(objAnootator => objAnootator == strCategory).ToList();
-                    if (lstAnootator.Count == lstCnt.Count)
+                    List<string> lstCnt = lstAnnotator.Where(objAnnotator => objAnnotator == strCategory).ToList();
+                    if (lstAnnotator.Count == lstCnt.Count)
                     {
                         return;
                     }
