@@ -97,7 +97,7 @@ namespace TalsaVo
                     dtSplitRecords = new DataTable();
                     try
                     {
-                        strFile = "Split file name : " + Convert.ToString(val.SourceID) + ".csv";
+                        strFile = "Split file name : " + val.SourceID + ".csv";
                         if (string.IsNullOrEmpty(Convert.ToString(val.CompletedDate)))
                         {
                             throw new Exception("Completed date is not available");
@@ -105,7 +105,7 @@ namespace TalsaVo
                         AddDataTableColn();
 
                         AddDataTableRecords(val.Data);
-                        GenerateOutput(Convert.ToString(val.CompletedDate), Convert.ToString(val.SourceID));
+                        GenerateOutput(Convert.ToString(val.CompletedDate), val.SourceID);
                         cnt++;
                         strRowCount = "No of records : " + Convert.ToString(dtSplitRecords.Rows.Count) + "/" + Convert.ToString(val.Data.Count);
                     }
@@ -203,7 +203,7 @@ namespace TalsaVo
 
                     for (int i = 0; i < dtxls.Columns.Count; i++)
                     {
-                        dtxls.Columns[i].ColumnName = dtxls.Columns[i].ColumnName.ToString().ToUpper().Trim();
+                        dtxls.Columns[i].ColumnName = dtxls.Columns[i].ColumnName.ToUpper().Trim();
                     }
                 }
                 return dtxls;
@@ -404,7 +404,7 @@ namespace TalsaVo
                 string strGetCols = string.Empty;
                 for (int col1 = 0; col1 < dtSplitRecords.Columns.Count; col1++)
                 {
-                    strGetCols = strGetCols + System.Text.RegularExpressions.Regex.Replace(dtSplitRecords.Columns[col1].ColumnName, @"(\S+?)_ANNOTATOR\d", "$1");
+                    strGetCols = strGetCols + Regex.Replace(dtSplitRecords.Columns[col1].ColumnName, @"(\S+?)_ANNOTATOR\d", "$1");
                     if (col1 < dtSplitRecords.Columns.Count - 1)
                     {
                         strGetCols = strGetCols + ",";
@@ -435,7 +435,7 @@ namespace TalsaVo
                     throw new Exception("Complete date format is worng.");
                 }
 
-                string strOutputPath = clsSettings.Instance.Output + Path.DirectorySeparatorChar + Convert.ToString(Convert.ToDateTime(strCompleteDate).ToString("yyyyMMdd"));
+                string strOutputPath = clsSettings.Instance.Output + Path.DirectorySeparatorChar + Convert.ToDateTime(strCompleteDate).ToString("yyyyMMdd");
                 if (!Directory.Exists(strOutputPath))
                 {
                     Directory.CreateDirectory(strOutputPath);
